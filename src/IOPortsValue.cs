@@ -98,9 +98,17 @@ namespace AXE000_PE6PLUGINV5
             {
                 if (_sr != null)
                 {
-                    // ReadLine blocks until a line arrives. A null result means the stream has
-                    // ended, and the link is marked down.
-                    var received_data = _sr.ReadLine();
+                    // ReadLine blocks until a line arrives. A null result, or a read that fails
+                    // because either end closed the pipe, marks the link down.
+                    string received_data;
+                    try
+                    {
+                        received_data = _sr.ReadLine();
+                    }
+                    catch (Exception)
+                    {
+                        received_data = null;
+                    }
                     if (received_data != null)
                     {
                         var port = 0;
