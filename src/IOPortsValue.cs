@@ -46,13 +46,18 @@ namespace AXE000_PE6PLUGINV5
         {
             while (!_StopThreads)
             {
-                // The pipe object is created once and kept. Later passes only try to connect it
-                // again.
-                if (_PipeClient == null)
+                // The pipe object is created once and kept while it waits for the simulator. Once
+                // a link breaks, it is disposed with its reader and writer, and a new one connects.
+                if (_PipeClient == null || _sr != null && !_PipeClient.IsConnected)
+                {
+                    _sr = null;
+                    _sw = null;
+                    _PipeClient?.Dispose();
                     _PipeClient = new NamedPipeClientStream(".", "picaxe-connectio",
                         PipeDirection.InOut, PipeOptions.Asynchronous);
+                }
 
-                if (!_PipeClient.IsConnected)
+                if (_sr == null)
                 {
                     try
                     {

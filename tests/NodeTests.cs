@@ -58,12 +58,13 @@ public class NodeTests
     }
 
     [Fact]
-    public void LinksOnceTheSimulatorServesAndDropsWhenItCloses()
+    public void LinksOnceTheSimulatorServesDropsWhenItClosesAndLinksAgain()
     {
         node.Initialize();
         Assert.False(UpdateUntil(() => Socket<SocketBitOutput>("Connecté").Value, 150));
         Link().Dispose();
         Assert.True(UpdateUntil(() => !Socket<SocketBitOutput>("Connecté").Value));
+        Link().Dispose();
         DestroyAndJoin();
     }
 
