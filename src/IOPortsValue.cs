@@ -116,14 +116,12 @@ namespace AXE000_PE6PLUGINV5
                     }
                     if (received_data != null)
                     {
-                        var port = 0;
                         _Connected = true;
                         // Only lines containing "pinsB" change PortB. The first run of digits in
                         // the line is taken as its value.
                         if (received_data.Contains("pinsB"))
                         {
-                            port = int.Parse(Regex.Match(received_data, @"\d+").Value);
-                            _PortBValue = port;
+                            _PortBValue = int.Parse(Regex.Match(received_data, @"\d+").Value);
                         }
                     }
                     else
