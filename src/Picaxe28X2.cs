@@ -47,28 +47,27 @@ namespace AXE000_PE6PLUGINV5
         }
 
         /// <summary>
-        ///     based on an integer to input data and also outputs the data to the outputs of the IP
+        ///     Sends the C inputs to the simulator as one integer and sets the B outputs from PortB
         /// </summary>
         public void Communicate()
         {
-            var TmpBitArray = new BitArray(8);
+            var PortCBits = new BitArray(8);
             var cnt = 0;
             // Input C.i sets bit i, so the loop relies on exactly eight bit inputs to fit the
             // 8-bit array.
             foreach (var BitInput in BitInputs)
             {
-                TmpBitArray[cnt] = BitInput.Value;
+                PortCBits[cnt] = BitInput.Value;
                 cnt += 1;
             }
 
-            PortsValue.SetPortCValue(getIntFromBitArray(TmpBitArray));
-            var TmpKey = new char[8];
+            PortsValue.SetPortCValue(getIntFromBitArray(PortCBits));
             // PortB is written as an 8-digit binary string, most significant bit first; for
             // example, 5 becomes "00000101".
-            TmpKey = Convert.ToString(PortsValue._PortBValue, 2).PadLeft(8, '0').ToCharArray();
+            var PortBDigits = Convert.ToString(PortsValue._PortBValue, 2).PadLeft(8, '0').ToCharArray();
 
             for (var i = 0; i < 8; i++)
-                BitOutputs[i].Value = TmpKey[7 - i] == '1';
+                BitOutputs[i].Value = PortBDigits[7 - i] == '1';
         }
 
         #endregion Private methods
